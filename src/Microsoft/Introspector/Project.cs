@@ -732,15 +732,15 @@ namespace Microsoft.Introspector {
     }
 
     /// <summary>
-    /// When EnableAnalysisOfMicrosoftNamespaces is off this always returns false, so no module is
-    /// treated as a framework assembly. When it is on, a module with any namespace starting with
-    /// "system." or "microsoft." (ignoring case) is skipped as a whole.
+    /// When EnableAnalysisOfMicrosoftNamespaces is on this always returns false, so every module is
+    /// analysed. When it is off, a module with any namespace starting with "system." or
+    /// "microsoft." (ignoring case) is skipped as a whole.
     /// </summary>
     private Boolean IsMSAssembly(Module module) {
         NamespaceList nl = module.GetNamespaceList();
         foreach (Namespace n in nl)
         {
-            if (EnableAnalysisOfMicrosoftNamespaces)
+            if (!EnableAnalysisOfMicrosoftNamespaces)
             {
                 if (n.FullName.ToLower().StartsWith("system.") || n.FullName.ToLower().StartsWith("microsoft."))
                     return true;
@@ -749,7 +749,7 @@ namespace Microsoft.Introspector {
         return false;
     }
     public Boolean OutputReport = true;
-    public String CheckListDllPath = ".\\Checklists";
+    public String CheckListDllPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Checklists");
     public ProjectFiles projectFiles = new ProjectFiles(MaxFiles);
     public Dictionary<String, String> Guidelines = new Dictionary<String, String>();
     /// <summary>
@@ -977,13 +977,12 @@ namespace Microsoft.Introspector {
     }
 
     /// <summary>
-    /// Files count as duplicates when any known path ends with this file's name, so a file with the
-    /// same name in another folder is skipped, as is any file whose name is a suffix of a known
-    /// one.
+    /// Files count as duplicates when a known file has the same file name, so a file with the same
+    /// name in another folder is skipped.
     /// </summary>
     private Boolean ContainsProjectFile(ProjectFiles projectFiles, ProjectFile projectFile) {
       for (int i = 0; i < projectFiles.Count; i++) {
-        if (projectFiles[i].FilePath.EndsWith(projectFile.FilePath.Substring(projectFile.FilePath.LastIndexOf("\\") + 1)))
+        if (System.IO.Path.GetFileName(projectFiles[i].FilePath) == System.IO.Path.GetFileName(projectFile.FilePath))
           return true;
       }
       return false;
@@ -1441,9 +1440,9 @@ namespace Microsoft.Introspector {
 
     public String GetPagePathFromTypeNode(TypeNode t) {
       // Builds a path from the part of the type name after its first dot, with dots turned into
-      // folder separators. For Path "C:\\site" and type "Web.Admin.Users" this gives
-      // "C:\\site\\Admin\\Users.aspx". A type name with no dot makes Substring throw.
-      String path = Path + t.FullName.Substring(t.FullName.IndexOf(".")).Replace(".", "\\") + ".aspx";
+      // the platform's folder separators. For Path "/site" and type "Web.Admin.Users" this gives
+      // "/site/Admin/Users.aspx". A type name with no dot makes Substring throw.
+      String path = Path + t.FullName.Substring(t.FullName.IndexOf(".")).Replace(".", System.IO.Path.DirectorySeparatorChar.ToString()) + ".aspx";
       return path;
     }
 
@@ -1484,12 +1483,13 @@ namespace Microsoft.Introspector {
       sb.Append("(");
       for (int i = 0; i < fp.ParameterTypes.Count; i++) {
         sb.Append(fp.ParameterTypes[i].FullName);
-        // With no parameter types the closing parenthesis is never added, for example "F(".
         if (i == (fp.ParameterTypes.Count - 1))
           sb.Append(")");
         else
           sb.Append(",");
       }
+      if (fp.ParameterTypes.Count == 0)
+        sb.Append(")");
       return sb.ToString();
     }
 
@@ -1633,8 +1633,8 @@ namespace Microsoft.Introspector {
     }
 
     public Boolean DoesCodeUseViewState() {
-      // viewStateEnabled is computed fresh only when the cached count is -1; on later calls it
-      // stays true, so the answer is then always true.
+      // The flag is computed with the count, when the cached count is -1, and kept in
+      // ViewStateEnabled for later calls.
       Boolean viewStateEnabled = true;
       if (ViewStateCallCount == -1) {
         System.Collections.ArrayList methodNames = new System.Collections.ArrayList();
@@ -1662,10 +1662,11 @@ namespace Microsoft.Introspector {
             break;
           }
         }
+        ViewStateEnabled = viewStateEnabled;
       }
       // Non-short-circuit OR; the count and the flag are both already computed, so the result is
       // the same as with ||.
-      return ViewStateCallCount > 0 | viewStateEnabled;
+      return ViewStateCallCount > 0 | ViewStateEnabled;
     }
 
     public Boolean DoesCodeUseStaticProperties() {
@@ -1756,9 +1757,7 @@ namespace Microsoft.Introspector {
       Boolean found = false;
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         found = false;
-        // The base type is read without a null check, so a trace whose type has no base class
-        // throws here.
-        if (methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
+        if ((methodTrace.Method.DeclaringType.BaseType != null) && methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
           foreach (MethodCall mc in methodTrace.MethodCalls) {
             Member Member = ((MemberBinding)mc.Callee).BoundMember;
             Node te = ((MemberBinding)mc.Callee).TargetObject;
@@ -1818,7 +1817,7 @@ namespace Microsoft.Introspector {
     public List<String> FindPagesThatCallMethod(String fullName) {
       List<String> pages = new List<String>();
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
-        if (methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
+        if ((methodTrace.Method.DeclaringType.BaseType != null) && methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
           foreach (MethodCall mc in methodTrace.MethodCalls) {
             Member Member = ((MemberBinding)mc.Callee).BoundMember;
             Expression te = ((MemberBinding)mc.Callee).TargetObject;
@@ -2043,10 +2042,9 @@ namespace Microsoft.Introspector {
               String sourceDocument = this.GetSourceDocument(i);
               String separator = " : ";
               Int32 lineNumber = this.GetSourceLine(i);
-              // The separator is always present, so the text is never empty and the fallback below
-              // never runs.
+              // Without a source document the caller and the instruction's offset stand in.
               String snippet = sourceDocument + separator + lineNumber;
-              if (snippet == "")
+              if (sourceDocument == "")
                 snippet = caller.FullName + " : " + i.Offset;
               return snippet;
             }
@@ -2232,12 +2230,12 @@ namespace Microsoft.Introspector {
     public String GetComDllFromWrapper(TypeNode t) {
       String comDll = t.DeclaringModule.Location.ToString();
       // The part after the last "INTEROP." is taken as the file name of the COM library, for
-      // example "C:\\bin\\Interop.Foo.dll" gives "Foo.dll". If the marker is missing, IndexOf
+      // example "/bin/Interop.Foo.dll" gives "Foo.dll". If the marker is missing, IndexOf
       // gives -1 and the start becomes 7.
       String comDllFile = comDll.Substring(comDll.ToUpper().LastIndexOf("INTEROP.") + 8);
       foreach (ProjectFile p in this.projectFiles) {
         // Matches files by name only, compared with case.
-        if (p.FilePath.Substring(p.FilePath.LastIndexOf("\\") + 1) == comDllFile)
+        if (System.IO.Path.GetFileName(p.FilePath) == comDllFile)
           return p.FilePath;
       }
       return null;
@@ -2403,7 +2401,7 @@ namespace Microsoft.Introspector {
     public String GetXmlElementValue(String file, String element) {
       if (null != file) {
         System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(file, element);
-        return httpRuntime.Value;
+        return httpRuntime.InnerText;
       } else
         return "";
     }

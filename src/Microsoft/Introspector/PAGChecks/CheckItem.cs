@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Compiler;
-using System.Compiler.Runtime;
 using System.Text;
 using System.Collections.Generic;
 using System.Reflection;
@@ -179,9 +178,8 @@ namespace Microsoft.Introspector.PAGChecks
    
     private SeverityLevel ConvertStringToSeverity(String severity)
     {
-      // IsDefined is case-sensitive, so Parse's ignore-case flag never changes the result; unknown
-      // or differently cased names give None.
-      if (Enum.IsDefined(typeof(SeverityLevel), severity))
+      // Names are matched ignoring case; unknown names give None.
+      if (Array.Exists(Enum.GetNames(typeof(SeverityLevel)), n => n.Equals(severity, StringComparison.OrdinalIgnoreCase)))
       {
         return (SeverityLevel)Enum.Parse(typeof(SeverityLevel), severity, true);
       }
@@ -201,8 +199,7 @@ namespace Microsoft.Introspector.PAGChecks
   }
 
 	/// <summary>
-	/// Items added through Add or the indexer get checkList set to this list; Insert does not set
-	/// it.
+	/// Items added through Add, Insert or the indexer get checkList set to this list.
 	/// </summary>
 	public class CheckList : System.Collections.CollectionBase
   {
@@ -242,6 +239,7 @@ namespace Microsoft.Introspector.PAGChecks
 
     public void Insert(int index, CheckItem value)
     {
+      value.checkList = this;
       List.Insert(index, value);
     }
 
