@@ -40,7 +40,8 @@ namespace SampleSite
     {
       if (n <= 1)
         return 1;
-      return n * Factorial(n - 1);
+      int rest = Factorial(n - 1);
+      return n * rest;
     }
 
     public StreamReader OpenReport(string path)

@@ -21,16 +21,33 @@ namespace SampleSite
     public object Cache;
   }
 
-  public class Connection
+  public class Resource
   {
     public bool IsOpen;
-    public void Open() { IsOpen = true; }
     public void Close() { IsOpen = false; }
+  }
+
+  public class Connection : Resource
+  {
+    public void Open() { IsOpen = true; }
 
     public static void Use(Connection connection)
     {
       connection.Open();
       connection.Close();
+    }
+  }
+
+  public interface IReport
+  {
+    int Count();
+  }
+
+  public static class Pointers
+  {
+    public static unsafe void Run(delegate*<void> callback)
+    {
+      callback();
     }
   }
 
