@@ -25,6 +25,17 @@ namespace SampleSite
       return total;
     }
 
+    public int CountEven(int[] values)
+    {
+      int even = 0;
+      for (int i = 0; i < values.Length; i++)
+      {
+        if (values[i] % 2 == 0)
+          even++;
+      }
+      return even;
+    }
+
     public int Digits(int value)
     {
       int digits = 0;
