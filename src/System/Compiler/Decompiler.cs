@@ -227,10 +227,8 @@ namespace System.Compiler
 
     private static TypeNode ElementOf(TypeNode type)
     {
-      if (type is Reference) return ((Reference)type).ElementType;
-      if (type is Pointer) return ((Pointer)type).ElementType;
-      if (type is ArrayType) return ((ArrayType)type).ElementType;
-      return Primitive(PrimitiveTypeCode.Object);
+      ConstructedType constructed = type as ConstructedType;
+      return constructed != null ? constructed.ElementType : Primitive(PrimitiveTypeCode.Object);
     }
 
     private static Expression Deref(Expression address)

@@ -27,13 +27,61 @@ namespace System.Compiler
   /// </summary>
   public enum OpCode
   {
-    Nop = ILOpCode.Nop,
-    Call = ILOpCode.Call,
-    Calli = ILOpCode.Calli,
-    Callvirt = ILOpCode.Callvirt,
-    Ret = ILOpCode.Ret,
-    Throw = ILOpCode.Throw,
-    Rethrow = ILOpCode.Rethrow,
+    Nop = ILOpCode.Nop, Break = ILOpCode.Break, Ldarg_0 = ILOpCode.Ldarg_0, Ldarg_1 = ILOpCode.Ldarg_1,
+    Ldarg_2 = ILOpCode.Ldarg_2, Ldarg_3 = ILOpCode.Ldarg_3, Ldloc_0 = ILOpCode.Ldloc_0, Ldloc_1 = ILOpCode.Ldloc_1,
+    Ldloc_2 = ILOpCode.Ldloc_2, Ldloc_3 = ILOpCode.Ldloc_3, Stloc_0 = ILOpCode.Stloc_0, Stloc_1 = ILOpCode.Stloc_1,
+    Stloc_2 = ILOpCode.Stloc_2, Stloc_3 = ILOpCode.Stloc_3, Ldarg_s = ILOpCode.Ldarg_s, Ldarga_s = ILOpCode.Ldarga_s,
+    Starg_s = ILOpCode.Starg_s, Ldloc_s = ILOpCode.Ldloc_s, Ldloca_s = ILOpCode.Ldloca_s, Stloc_s = ILOpCode.Stloc_s,
+    Ldnull = ILOpCode.Ldnull, Ldc_i4_m1 = ILOpCode.Ldc_i4_m1, Ldc_i4_0 = ILOpCode.Ldc_i4_0, Ldc_i4_1 = ILOpCode.Ldc_i4_1,
+    Ldc_i4_2 = ILOpCode.Ldc_i4_2, Ldc_i4_3 = ILOpCode.Ldc_i4_3, Ldc_i4_4 = ILOpCode.Ldc_i4_4, Ldc_i4_5 = ILOpCode.Ldc_i4_5,
+    Ldc_i4_6 = ILOpCode.Ldc_i4_6, Ldc_i4_7 = ILOpCode.Ldc_i4_7, Ldc_i4_8 = ILOpCode.Ldc_i4_8, Ldc_i4_s = ILOpCode.Ldc_i4_s,
+    Ldc_i4 = ILOpCode.Ldc_i4, Ldc_i8 = ILOpCode.Ldc_i8, Ldc_r4 = ILOpCode.Ldc_r4, Ldc_r8 = ILOpCode.Ldc_r8,
+    Dup = ILOpCode.Dup, Pop = ILOpCode.Pop, Jmp = ILOpCode.Jmp, Call = ILOpCode.Call,
+    Calli = ILOpCode.Calli, Ret = ILOpCode.Ret, Br_s = ILOpCode.Br_s, Brfalse_s = ILOpCode.Brfalse_s,
+    Brtrue_s = ILOpCode.Brtrue_s, Beq_s = ILOpCode.Beq_s, Bge_s = ILOpCode.Bge_s, Bgt_s = ILOpCode.Bgt_s,
+    Ble_s = ILOpCode.Ble_s, Blt_s = ILOpCode.Blt_s, Bne_un_s = ILOpCode.Bne_un_s, Bge_un_s = ILOpCode.Bge_un_s,
+    Bgt_un_s = ILOpCode.Bgt_un_s, Ble_un_s = ILOpCode.Ble_un_s, Blt_un_s = ILOpCode.Blt_un_s, Br = ILOpCode.Br,
+    Brfalse = ILOpCode.Brfalse, Brtrue = ILOpCode.Brtrue, Beq = ILOpCode.Beq, Bge = ILOpCode.Bge,
+    Bgt = ILOpCode.Bgt, Ble = ILOpCode.Ble, Blt = ILOpCode.Blt, Bne_un = ILOpCode.Bne_un,
+    Bge_un = ILOpCode.Bge_un, Bgt_un = ILOpCode.Bgt_un, Ble_un = ILOpCode.Ble_un, Blt_un = ILOpCode.Blt_un,
+    Switch = ILOpCode.Switch, Ldind_i1 = ILOpCode.Ldind_i1, Ldind_u1 = ILOpCode.Ldind_u1, Ldind_i2 = ILOpCode.Ldind_i2,
+    Ldind_u2 = ILOpCode.Ldind_u2, Ldind_i4 = ILOpCode.Ldind_i4, Ldind_u4 = ILOpCode.Ldind_u4, Ldind_i8 = ILOpCode.Ldind_i8,
+    Ldind_i = ILOpCode.Ldind_i, Ldind_r4 = ILOpCode.Ldind_r4, Ldind_r8 = ILOpCode.Ldind_r8, Ldind_ref = ILOpCode.Ldind_ref,
+    Stind_ref = ILOpCode.Stind_ref, Stind_i1 = ILOpCode.Stind_i1, Stind_i2 = ILOpCode.Stind_i2, Stind_i4 = ILOpCode.Stind_i4,
+    Stind_i8 = ILOpCode.Stind_i8, Stind_r4 = ILOpCode.Stind_r4, Stind_r8 = ILOpCode.Stind_r8, Add = ILOpCode.Add,
+    Sub = ILOpCode.Sub, Mul = ILOpCode.Mul, Div = ILOpCode.Div, Div_un = ILOpCode.Div_un,
+    Rem = ILOpCode.Rem, Rem_un = ILOpCode.Rem_un, And = ILOpCode.And, Or = ILOpCode.Or,
+    Xor = ILOpCode.Xor, Shl = ILOpCode.Shl, Shr = ILOpCode.Shr, Shr_un = ILOpCode.Shr_un,
+    Neg = ILOpCode.Neg, Not = ILOpCode.Not, Conv_i1 = ILOpCode.Conv_i1, Conv_i2 = ILOpCode.Conv_i2,
+    Conv_i4 = ILOpCode.Conv_i4, Conv_i8 = ILOpCode.Conv_i8, Conv_r4 = ILOpCode.Conv_r4, Conv_r8 = ILOpCode.Conv_r8,
+    Conv_u4 = ILOpCode.Conv_u4, Conv_u8 = ILOpCode.Conv_u8, Callvirt = ILOpCode.Callvirt, Cpobj = ILOpCode.Cpobj,
+    Ldobj = ILOpCode.Ldobj, Ldstr = ILOpCode.Ldstr, Newobj = ILOpCode.Newobj, Castclass = ILOpCode.Castclass,
+    Isinst = ILOpCode.Isinst, Conv_r_un = ILOpCode.Conv_r_un, Unbox = ILOpCode.Unbox, Throw = ILOpCode.Throw,
+    Ldfld = ILOpCode.Ldfld, Ldflda = ILOpCode.Ldflda, Stfld = ILOpCode.Stfld, Ldsfld = ILOpCode.Ldsfld,
+    Ldsflda = ILOpCode.Ldsflda, Stsfld = ILOpCode.Stsfld, Stobj = ILOpCode.Stobj, Conv_ovf_i1_un = ILOpCode.Conv_ovf_i1_un,
+    Conv_ovf_i2_un = ILOpCode.Conv_ovf_i2_un, Conv_ovf_i4_un = ILOpCode.Conv_ovf_i4_un, Conv_ovf_i8_un = ILOpCode.Conv_ovf_i8_un, Conv_ovf_u1_un = ILOpCode.Conv_ovf_u1_un,
+    Conv_ovf_u2_un = ILOpCode.Conv_ovf_u2_un, Conv_ovf_u4_un = ILOpCode.Conv_ovf_u4_un, Conv_ovf_u8_un = ILOpCode.Conv_ovf_u8_un, Conv_ovf_i_un = ILOpCode.Conv_ovf_i_un,
+    Conv_ovf_u_un = ILOpCode.Conv_ovf_u_un, Box = ILOpCode.Box, Newarr = ILOpCode.Newarr, Ldlen = ILOpCode.Ldlen,
+    Ldelema = ILOpCode.Ldelema, Ldelem_i1 = ILOpCode.Ldelem_i1, Ldelem_u1 = ILOpCode.Ldelem_u1, Ldelem_i2 = ILOpCode.Ldelem_i2,
+    Ldelem_u2 = ILOpCode.Ldelem_u2, Ldelem_i4 = ILOpCode.Ldelem_i4, Ldelem_u4 = ILOpCode.Ldelem_u4, Ldelem_i8 = ILOpCode.Ldelem_i8,
+    Ldelem_i = ILOpCode.Ldelem_i, Ldelem_r4 = ILOpCode.Ldelem_r4, Ldelem_r8 = ILOpCode.Ldelem_r8, Ldelem_ref = ILOpCode.Ldelem_ref,
+    Stelem_i = ILOpCode.Stelem_i, Stelem_i1 = ILOpCode.Stelem_i1, Stelem_i2 = ILOpCode.Stelem_i2, Stelem_i4 = ILOpCode.Stelem_i4,
+    Stelem_i8 = ILOpCode.Stelem_i8, Stelem_r4 = ILOpCode.Stelem_r4, Stelem_r8 = ILOpCode.Stelem_r8, Stelem_ref = ILOpCode.Stelem_ref,
+    Ldelem = ILOpCode.Ldelem, Stelem = ILOpCode.Stelem, Unbox_any = ILOpCode.Unbox_any, Conv_ovf_i1 = ILOpCode.Conv_ovf_i1,
+    Conv_ovf_u1 = ILOpCode.Conv_ovf_u1, Conv_ovf_i2 = ILOpCode.Conv_ovf_i2, Conv_ovf_u2 = ILOpCode.Conv_ovf_u2, Conv_ovf_i4 = ILOpCode.Conv_ovf_i4,
+    Conv_ovf_u4 = ILOpCode.Conv_ovf_u4, Conv_ovf_i8 = ILOpCode.Conv_ovf_i8, Conv_ovf_u8 = ILOpCode.Conv_ovf_u8, Refanyval = ILOpCode.Refanyval,
+    Ckfinite = ILOpCode.Ckfinite, Mkrefany = ILOpCode.Mkrefany, Ldtoken = ILOpCode.Ldtoken, Conv_u2 = ILOpCode.Conv_u2,
+    Conv_u1 = ILOpCode.Conv_u1, Conv_i = ILOpCode.Conv_i, Conv_ovf_i = ILOpCode.Conv_ovf_i, Conv_ovf_u = ILOpCode.Conv_ovf_u,
+    Add_ovf = ILOpCode.Add_ovf, Add_ovf_un = ILOpCode.Add_ovf_un, Mul_ovf = ILOpCode.Mul_ovf, Mul_ovf_un = ILOpCode.Mul_ovf_un,
+    Sub_ovf = ILOpCode.Sub_ovf, Sub_ovf_un = ILOpCode.Sub_ovf_un, Endfinally = ILOpCode.Endfinally, Leave = ILOpCode.Leave,
+    Leave_s = ILOpCode.Leave_s, Stind_i = ILOpCode.Stind_i, Conv_u = ILOpCode.Conv_u, Arglist = ILOpCode.Arglist,
+    Ceq = ILOpCode.Ceq, Cgt = ILOpCode.Cgt, Cgt_un = ILOpCode.Cgt_un, Clt = ILOpCode.Clt,
+    Clt_un = ILOpCode.Clt_un, Ldftn = ILOpCode.Ldftn, Ldvirtftn = ILOpCode.Ldvirtftn, Ldarg = ILOpCode.Ldarg,
+    Ldarga = ILOpCode.Ldarga, Starg = ILOpCode.Starg, Ldloc = ILOpCode.Ldloc, Ldloca = ILOpCode.Ldloca,
+    Stloc = ILOpCode.Stloc, Localloc = ILOpCode.Localloc, Endfilter = ILOpCode.Endfilter, Unaligned = ILOpCode.Unaligned,
+    Volatile = ILOpCode.Volatile, Tail = ILOpCode.Tail, Initobj = ILOpCode.Initobj, Constrained = ILOpCode.Constrained,
+    Cpblk = ILOpCode.Cpblk, Initblk = ILOpCode.Initblk, Rethrow = ILOpCode.Rethrow, Sizeof = ILOpCode.Sizeof,
+    Refanytype = ILOpCode.Refanytype, Readonly = ILOpCode.Readonly,
     _Locals = 0x10000,
     _Try = 0x10001
   }
@@ -251,52 +299,40 @@ namespace System.Compiler
     internal TypeParameter(string name) : base(NodeType.TypeParameter, null, name, null) { }
   }
 
-  public class ArrayType : TypeNode
+  /// <summary>
+  /// A type made from an element type: an array, a pointer or a reference to it.
+  /// </summary>
+  public abstract class ConstructedType : TypeNode
   {
     public TypeNode ElementType;
+    private string suffix;
 
-    internal ArrayType(TypeNode elementType) : base(NodeType.ArrayType, null, elementType.Name.Name + "[]", null)
+    internal ConstructedType(NodeType nodeType, TypeNode elementType, string suffix) : base(nodeType, null, elementType.Name.Name + suffix, null)
     {
       ElementType = elementType;
       DeclaringModule = elementType.DeclaringModule;
+      this.suffix = suffix;
     }
 
     public override string FullName
     {
-      get { return ElementType.FullName + "[]"; }
+      get { return ElementType.FullName + suffix; }
     }
   }
 
-  public class Pointer : TypeNode
+  public class ArrayType : ConstructedType
   {
-    public TypeNode ElementType;
-
-    internal Pointer(TypeNode elementType) : base(NodeType.Pointer, null, elementType.Name.Name + "*", null)
-    {
-      ElementType = elementType;
-      DeclaringModule = elementType.DeclaringModule;
-    }
-
-    public override string FullName
-    {
-      get { return ElementType.FullName + "*"; }
-    }
+    internal ArrayType(TypeNode elementType) : base(NodeType.ArrayType, elementType, "[]") { }
   }
 
-  public class Reference : TypeNode
+  public class Pointer : ConstructedType
   {
-    public TypeNode ElementType;
+    internal Pointer(TypeNode elementType) : base(NodeType.Pointer, elementType, "*") { }
+  }
 
-    internal Reference(TypeNode elementType) : base(NodeType.Reference, null, elementType.Name.Name + "&", null)
-    {
-      ElementType = elementType;
-      DeclaringModule = elementType.DeclaringModule;
-    }
-
-    public override string FullName
-    {
-      get { return ElementType.FullName + "&"; }
-    }
+  public class Reference : ConstructedType
+  {
+    internal Reference(TypeNode elementType) : base(NodeType.Reference, elementType, "&") { }
   }
 
   public class FunctionPointer : TypeNode
