@@ -274,7 +274,12 @@ namespace System.Compiler
         case NodeType.Call:
         case NodeType.Callvirt:
         case NodeType.Calli:
-          return Print(((MethodCall)e).Callee) + "(" + Print(((MethodCall)e).Operands) + ")";
+          MemberBinding callee = ((MethodCall)e).Callee as MemberBinding;
+          string called = Print(((MethodCall)e).Callee);
+          // A constructor called on this is the chained this(...) or base(...) call.
+          if (callee != null && callee.TargetObject is This && callee.BoundMember.Name.Name == ".ctor")
+            called = callee.TargetObject.Type == callee.BoundMember.DeclaringType ? "this" : "base";
+          return called + "(" + Print(((MethodCall)e).Operands) + ")";
         case NodeType.Construct: return "new " + e.Type.FullName + "(" + Print(((Construct)e).Operands) + ")";
         case NodeType.ConstructArray: return "new " + ((ConstructArray)e).ElementType.FullName + "[" + Print(((ConstructArray)e).Size) + "]";
         case NodeType.Indexer: return Print(((Indexer)e).Object, 15) + "[" + Print(((Indexer)e).Index) + "]";

@@ -96,7 +96,7 @@ namespace System.Compiler
     private Dictionary<Block, int> indexOf = new Dictionary<Block, int>();
     private List<TryGroup> tries = new List<TryGroup>();
     private Dictionary<int, Local> exceptionLocals = new Dictionary<int, Local>();
-    private List<Local> stackLocals = new List<Local>();
+    private int stackLocals;
     private List<Expression> stack = new List<Expression>();
     private This thisNode;
     private int codeEnd;
@@ -250,20 +250,26 @@ namespace System.Compiler
     }
 
     /// <summary>
-    /// Values still on the stack at the end of a block go through one stack local per depth, which
-    /// the successors start with.
+    /// Values still on the stack at the end of a block go through stack locals, which the
+    /// successors start with; a successor that another block already spilled into keeps its locals.
     /// </summary>
     private void Spill(Instruction i, List<int> successors)
     {
       if (stack.Count == 0) return;
-      Expression[] entry = new Expression[stack.Count];
-      for (int d = 0; d < stack.Count; d++)
+      Expression[] entry = null;
+      foreach (int s in successors)
       {
-        while (stackLocals.Count <= d)
-          stackLocals.Add(new Local(new Identifier("stack" + stackLocals.Count), stack[d].Type ?? Primitive(PrimitiveTypeCode.Object)));
-        entry[d] = stackLocals[d];
-        if (stack[d] != stackLocals[d]) Add(new AssignmentStatement(stackLocals[d], Coerce(stack[d], stackLocals[d].Type)), i);
+        int b;
+        if (blockAt.TryGetValue(s, out b) && blocks[b].EntryStack != null && blocks[b].EntryStack.Length == stack.Count) entry = blocks[b].EntryStack;
       }
+      if (entry == null)
+      {
+        entry = new Expression[stack.Count];
+        for (int d = 0; d < stack.Count; d++)
+          entry[d] = new Local(new Identifier("stack" + stackLocals++), stack[d].Type ?? Primitive(PrimitiveTypeCode.Object));
+      }
+      for (int d = 0; d < stack.Count; d++)
+        if (stack[d] != entry[d]) Add(new AssignmentStatement(entry[d], Coerce(stack[d], entry[d].Type)), i);
       stack.Clear();
       foreach (int s in successors) SetEntry(s, entry);
     }
@@ -700,6 +706,9 @@ namespace System.Compiler
             continue;
           }
         }
+        // A jump to the block that follows anyway is dropped.
+        if (branch != null && branch.Condition == null && i + 1 < to && branch.Target == blocks[i + 1].Block)
+          statements.RemoveAt(statements.Count - 1);
         range.Statements.Add(bb.Block);
         i++;
       }
