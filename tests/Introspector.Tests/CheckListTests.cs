@@ -52,7 +52,7 @@ public class CheckListTests {
     Assert.Equal("SampleChecklist", check.checkList.Name);
     Assert.Equal(CheckItem.SeverityLevel.Warning, check.Severity);
     check.Check(p);
-    Assert.Equal(2, check.Violations.Count);
+    Assert.Equal(3, check.Violations.Count);
     Violation v = check.Violations.Find(x => x.Member.StartsWith("SampleSite.DefaultPage.Page_Load"));
     Assert.Equal("SampleSite", v.Module);
     Assert.Equal("SampleSite.DefaultPage.Page_Load(System.Object,System.EventArgs)", v.Member);

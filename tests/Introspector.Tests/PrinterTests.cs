@@ -52,6 +52,13 @@ public class PrinterTests {
   }
 
   [Fact]
+  public void ConditionalValuesGoThroughLocalsOfTheirOwnType() {
+    String printed = Project.PrintMethod(Site.Method("SampleSite.DefaultPage", "Describe"));
+    Assert.Contains("  System.Int32 int1;\n  if (count <= 9)\n  {\n    int1 = 1;\n  }\n  else\n  {\n    int1 = 2;\n  }".Replace("\n", Environment.NewLine), printed);
+    Assert.Contains("  System.String string1;\n  if (!loud)\n  {\n    string1 = \"many\";\n  }".Replace("\n", Environment.NewLine), printed);
+  }
+
+  [Fact]
   public void LoopConditions() {
     Project.LoopTrace inner = Site.Project.LoopTraces.Find(l => l.Method == Site.Method("SampleSite.ReportsPage", "CountLines") && !l.IsForEach);
     Assert.Equal("string2 != null", inner.GetLoopCondition());

@@ -26,6 +26,13 @@ namespace SampleSite
       return builder.ToString();
     }
 
+    public string Describe(int count, bool loud)
+    {
+      int digits = count > 9 ? 2 : 1;
+      string word = loud ? "MANY" : "many";
+      return word + digits;
+    }
+
     protected void Page_Unload(object sender, EventArgs e)
     {
     }
