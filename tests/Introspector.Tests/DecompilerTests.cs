@@ -80,6 +80,11 @@ public class DecompilerTests {
     Assert.Empty(errors);
     Assert.Single(p.Modules);
     Assert.Contains(p.Methods, m => m.FullName == "Microsoft.Introspector.Project.Load(System.String[],System.String[])" && m.Body != null);
+    // A debug build: conditions go through temporaries, and loops with continue are still loops.
+    List<Project.LoopTrace> main = p.LoopTraces.FindAll(l => l.Method.FullName == "Microsoft.Introspector.Program.Main(System.String[])");
+    Assert.Equal(3, main.Count);
+    Assert.True(main.TrueForAll(l => l.IsForEach));
+    Assert.Equal(2, main.FindAll(l => l.Nested).Count);
     errors.Clear();
     Project skipping = Site.Load(errors, self);
     Assert.Empty(skipping.Modules);

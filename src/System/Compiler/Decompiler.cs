@@ -97,6 +97,7 @@ namespace System.Compiler
     private List<TryGroup> tries = new List<TryGroup>();
     private Dictionary<int, Local> exceptionLocals = new Dictionary<int, Local>();
     private int stackLocals;
+    private HashSet<int> elided = new HashSet<int>();
     private List<Expression> stack = new List<Expression>();
     private This thisNode;
     private int codeEnd;
@@ -173,8 +174,53 @@ namespace System.Compiler
           if (r.Kind == ExceptionRegionKind.Filter) blocks[blockAt[r.FilterOffset]].EntryStack = new Expression[] { ex };
         }
       }
+      ElideTemporaries();
       for (int b = 0; b < blocks.Count; b++) Simulate(b);
       return BuildRange(0, blocks.Count);
+    }
+
+    /// <summary>
+    /// The slot of a local that the instruction loads (ldloc, ldloca) or stores (stloc); -1 for
+    /// another instruction.
+    /// </summary>
+    private static int LocalSlot(Instruction i, out bool isStore)
+    {
+      ILOpCode op = (ILOpCode)(int)i.OpCode;
+      isStore = op == ILOpCode.Stloc_0 || op == ILOpCode.Stloc_1 || op == ILOpCode.Stloc_2 || op == ILOpCode.Stloc_3 || op == ILOpCode.Stloc_s || op == ILOpCode.Stloc;
+      if (op >= ILOpCode.Ldloc_0 && op <= ILOpCode.Ldloc_3) return op - ILOpCode.Ldloc_0;
+      if (op >= ILOpCode.Stloc_0 && op <= ILOpCode.Stloc_3) return op - ILOpCode.Stloc_0;
+      if (isStore || op == ILOpCode.Ldloc_s || op == ILOpCode.Ldloc || op == ILOpCode.Ldloca_s || op == ILOpCode.Ldloca) return (int)i.Value;
+      return -1;
+    }
+
+    /// <summary>
+    /// A temporary of the compiler (as a debug build keeps a condition in) that is stored once and
+    /// loaded once, right after the store in the same block: its value stays on the stack.
+    /// </summary>
+    private void ElideTemporaries()
+    {
+      int[] loads = new int[locals.Count], stores = new int[locals.Count];
+      bool isStore;
+      foreach (Instruction i in code)
+      {
+        int slot = LocalSlot(i, out isStore);
+        if (slot >= 0)
+        {
+          if (isStore) stores[slot]++;
+          else loads[slot]++;
+        }
+      }
+      for (int k = 0; k + 1 < code.Count; k++)
+      {
+        bool nextIsStore;
+        int slot = LocalSlot(code[k], out isStore);
+        if (isStore && locals[slot].IsTemporary && stores[slot] == 1 && loads[slot] == 1 && LocalSlot(code[k + 1], out nextIsStore) == slot && !nextIsStore
+          && (ILOpCode)(int)code[k + 1].OpCode != ILOpCode.Ldloca && (ILOpCode)(int)code[k + 1].OpCode != ILOpCode.Ldloca_s && !blockAt.ContainsKey(code[k + 1].Offset))
+        {
+          elided.Add(k);
+          elided.Add(k + 1);
+        }
+      }
     }
 
     private Expression Pop()
@@ -292,6 +338,7 @@ namespace System.Compiler
       {
         Instruction i = code[k];
         int next = k + 1 < code.Count ? code[k + 1].Offset : codeEnd;
+        if (elided.Contains(k)) continue;
         if (Step(i, next)) return;
       }
       Spill(code[current.Last], new List<int> { b + 1 < blocks.Count ? blocks[b + 1].Start : codeEnd });
@@ -672,11 +719,17 @@ namespace System.Compiler
         {
           int c = Index(branch.Target);
           Branch test = blocks[c].Block.Statements.Count == 1 ? blocks[c].Block.Statements[0] as Branch : null;
-          if (c > i && c < to && test != null && test.Condition != null && test.Target == blocks[i + 1].Block && blocks[c].Referrers.Count == 1 && blocks[i + 1].Referrers.Count == 1)
+          if (c > i && c < to && test != null && test.Condition != null && test.Target == blocks[i + 1].Block && blocks[i + 1].Referrers.Count == 1
+            && blocks[c].Referrers.TrueForAll(r => r >= i && r < c))
           {
             statements.RemoveAt(statements.Count - 1);
             range.Statements.Add(bb.Block);
-            While loop = new While(test.Condition, BuildRange(i + 1, c));
+            Block body = BuildRange(i + 1, c);
+            // The test's block stays, emptied, at the end of the body for the continues that jump
+            // to it.
+            blocks[c].Block.Statements.Clear();
+            if (blocks[c].Referrers.Count > 1) body.Statements.Add(blocks[c].Block);
+            While loop = new While(test.Condition, body);
             loop.SourceContext = test.SourceContext;
             range.Statements.Add(loop);
             i = c + 1;

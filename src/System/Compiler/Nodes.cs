@@ -120,6 +120,7 @@ namespace System.Compiler
     public Identifier Name;
     public Block DeclaringBlock;
     public int Index;
+    internal bool IsTemporary;
 
     public Local() : base(NodeType.Local) { }
 

@@ -554,6 +554,17 @@ namespace System.Compiler
         ImmutableArray<TypeNode> types = md.GetStandaloneSignature(body.LocalSignature).DecodeLocalSignature(this, context);
         for (int i = 0; i < types.Length; i++) locals.Add(new Local(new Identifier("local" + i), types[i]));
       }
+      if (pdb != null)
+      {
+        // Locals that the PDB does not name are the compiler's temporaries.
+        foreach (Local local in locals) local.IsTemporary = true;
+        foreach (LocalScopeHandle sh in pdb.GetLocalScopes((MethodDefinitionHandle)method.handle))
+          foreach (LocalVariableHandle vh in pdb.GetLocalScope(sh).GetLocalVariables())
+          {
+            LocalVariable variable = pdb.GetLocalVariable(vh);
+            if (variable.Index < locals.Count && (variable.Attributes & LocalVariableAttributes.DebuggerHidden) == 0) locals[variable.Index].IsTemporary = false;
+          }
+      }
       list.Add(new Instruction(OpCode._Locals, 0, locals));
       method.exceptionRegions.AddRange(body.ExceptionRegions);
       List<SequencePoint> points = new List<SequencePoint>();
