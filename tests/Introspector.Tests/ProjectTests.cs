@@ -57,6 +57,7 @@ public class ProjectTests {
     Assert.True(p.DoesCodeUseAsyncProgramming());
     Assert.True(p.DoesCodeUseHttpModules());
     Assert.True(p.DoesCodeUseStaticProperties());
+    Assert.Equal(Path.Combine(Site.Folder, "Reports.aspx.cs") + " : 1\n", p.GetThrowCountForFiles());
   }
 
   [Fact]
