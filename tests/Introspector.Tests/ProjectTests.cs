@@ -10,7 +10,7 @@ using Xunit;
 /// </summary>
 public class ProjectTests {
   private static AspxPage Page(Project p, String name) {
-    return p.Pages.Find(page => Path.GetFileName(page.ProjectFile.FilePath) == name);
+    return p.Pages.Find(page => page.CodeBehindFile == name + ".cs");
   }
 
   [Fact]

@@ -18,12 +18,11 @@ public static class Site {
   public static readonly String Assembly = Path.Combine(Folder, "bin", "SampleSite.dll");
   public static readonly String ExampleChecklist = Path.Combine(Root, "examples", "SampleChecklist", "bin", "SampleChecklist.dll");
   private static Project project;
-  public static readonly List<AnalysisErrorEventArgs> Errors = new List<AnalysisErrorEventArgs>();
 
   public static Project Project {
     get {
       if (project == null)
-        project = Load(Errors, Folder);
+        project = Load(new List<AnalysisErrorEventArgs>(), Folder);
       return project;
     }
   }

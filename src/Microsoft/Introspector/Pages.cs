@@ -10,14 +10,12 @@ namespace Microsoft.Introspector {
   /// found it.
   /// </summary>
   public class AspxPage {
-    public ProjectFile ProjectFile;
     public String Inherits;
     public String CodeBehindFile;
     public Boolean EnableViewState;
     public Member CciMember;
 
     public AspxPage(ProjectFile projectFile) {
-      this.ProjectFile = projectFile;
       Dictionary<String, String> directive = Directive.Read(projectFile.FilePath, "Page");
       this.Inherits = Directive.Get(directive, "Inherits");
       this.CodeBehindFile = Directive.Get(directive, "CodeBehind");
@@ -31,13 +29,11 @@ namespace Microsoft.Introspector {
   /// An .ascx user control: the attributes of its @ Control directive.
   /// </summary>
   public class Control {
-    public ProjectFile ProjectFile;
     public String Inherits;
     public Boolean EnableViewState;
     public Member CciMember;
 
     public Control(ProjectFile projectFile) {
-      this.ProjectFile = projectFile;
       Dictionary<String, String> directive = Directive.Read(projectFile.FilePath, "Control");
       this.Inherits = Directive.Get(directive, "Inherits");
       this.EnableViewState = !Directive.Get(directive, "EnableViewState").Equals("false", StringComparison.OrdinalIgnoreCase);

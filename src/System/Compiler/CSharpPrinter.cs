@@ -295,7 +295,6 @@ namespace System.Compiler
           case NodeType.Conv: return "(" + e.Type.FullName + ")" + Print(unary.Operand, 14);
           case NodeType.As: return Print(unary.Operand, 11) + " as " + e.Type.FullName;
           case NodeType.Ldlen: return Print(unary.Operand, 15) + ".Length";
-          case NodeType.Pop: return Print(unary.Operand);
         }
         return Operator(e.NodeType) + Print(unary.Operand, 14);
       }

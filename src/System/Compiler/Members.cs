@@ -8,7 +8,6 @@ namespace System.Compiler
   [Flags]
   public enum TypeFlags
   {
-    Interface = 0x20,
     Abstract = 0x80,
     Serializable = 0x2000
   }
@@ -17,7 +16,6 @@ namespace System.Compiler
   public enum FieldFlags
   {
     Static = 0x10,
-    Literal = 0x40,
     NotSerialized = 0x80
   }
 
@@ -360,7 +358,6 @@ namespace System.Compiler
     private TypeNode returnType;
     private InstructionList instructions;
     internal List<ExceptionRegion> exceptionRegions = new List<ExceptionRegion>();
-    internal BlobHandle signature;
 
     internal Method(TypeNode declaringType, string name) : base(NodeType.Method)
     {

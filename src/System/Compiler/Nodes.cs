@@ -23,7 +23,6 @@ namespace System.Compiler
   public struct SourceContext
   {
     public Document Document;
-    public int StartLine;
     public int EndLine;
   }
 
@@ -140,7 +139,6 @@ namespace System.Compiler
   public class Parameter : Expression
   {
     public Identifier Name;
-    public int ParameterListIndex;
 
     public Parameter(Identifier name, TypeNode type) : base(NodeType.Parameter)
     {

@@ -397,7 +397,6 @@ namespace System.Compiler
           MethodDefinition mdef = md.GetMethodDefinition((MethodDefinitionHandle)h);
           Method method = new Method(GetTypeDef(mdef.GetDeclaringType()), md.GetString(mdef.Name));
           method.Flags = mdef.Attributes;
-          method.signature = mdef.Signature;
           method.genericParameterNames = GenericNames(mdef.GetGenericParameters());
           m = method;
           break;
@@ -413,9 +412,7 @@ namespace System.Compiler
           TypeNode parent = mr.Parent.Kind == HandleKind.MethodDefinition ? GetMember(mr.Parent).DeclaringType : GetType(mr.Parent, new GenericContext());
           if (mr.GetKind() == MemberReferenceKind.Method)
           {
-            Method reference = new Method(parent, md.GetString(mr.Name));
-            reference.signature = mr.Signature;
-            m = reference;
+            m = new Method(parent, md.GetString(mr.Name));
           }
           else
             m = new Field(parent, md.GetString(mr.Name));
@@ -458,8 +455,10 @@ namespace System.Compiler
 
     internal TypeNode ReadSignature(Method method, ParameterList parameters, out bool hasThis)
     {
-      MethodSignature<TypeNode> signature = md.GetBlobReader(method.signature).Length == 0 ? default(MethodSignature<TypeNode>)
-        : new SignatureDecoder<TypeNode, GenericContext>(this, md, Context(method.DeclaringType, method)).DecodeMethodSignature(ref ReaderFor(method.signature));
+      GenericContext context = Context(method.DeclaringType, method);
+      MethodSignature<TypeNode> signature = method.handle.Kind == HandleKind.MethodDefinition
+        ? md.GetMethodDefinition((MethodDefinitionHandle)method.handle).DecodeSignature(this, context)
+        : md.GetMemberReference((MemberReferenceHandle)method.handle).DecodeMethodSignature(this, context);
       hasThis = signature.Header.IsInstance;
       string[] names = new string[signature.ParameterTypes.Length];
       if (method.handle.Kind == HandleKind.MethodDefinition)
@@ -471,18 +470,9 @@ namespace System.Compiler
       for (int i = 0; i < names.Length; i++)
       {
         Parameter parameter = new Parameter(new Identifier(names[i] ?? "p" + i), signature.ParameterTypes[i]);
-        parameter.ParameterListIndex = i;
         parameters.Add(parameter);
       }
       return signature.ReturnType ?? SystemTypes.Get(PrimitiveTypeCode.Void);
-    }
-
-    private BlobReader blobReader;
-
-    private ref BlobReader ReaderFor(BlobHandle h)
-    {
-      blobReader = md.GetBlobReader(h);
-      return ref blobReader;
     }
 
     internal TypeNode ReadFieldType(Field field)
@@ -627,7 +617,6 @@ namespace System.Compiler
             documents[points[point].Document] = document;
           }
           instruction.SourceContext.Document = document;
-          instruction.SourceContext.StartLine = points[point].StartLine;
           instruction.SourceContext.EndLine = points[point].EndLine;
         }
         list.Add(instruction);
