@@ -63,10 +63,12 @@ public class DecompilerTests {
     Statement open = openReport.LocalDeclarations[0];
     Assert.True(openReport.ConstructorSetsEnumValue(open, "System.IO.FileStream", "System.IO.FileMode", "Open"));
     Assert.False(openReport.ConstructorSetsEnumValue(open, "System.IO.FileStream", "System.IO.FileMode", "Create"));
-    Project.PredecessorSuccessorFinder finder = new Project.PredecessorSuccessorFinder("SampleSite.Connection", "Open", "SampleSite.Resource", "Close", Site.Method("SampleSite.Connection", "Use"));
+    Project.PredecessorSuccessorFinder finder = new Project.PredecessorSuccessorFinder("SampleSite.Connection", "Open", "SampleSite.Connection", "Close", Site.Method("SampleSite.Connection", "Use"));
     Assert.True(finder.PredecessorFoundFirst);
     Assert.Equal(1, finder.PredecessorCount);
     Assert.Equal(1, finder.SuccessorCount);
+    Assert.Equal("Open", ((MemberBinding)((MethodCall)Assert.Single(finder.GetPredecessors())).Callee).BoundMember.Name.Name);
+    Assert.Equal("Close", ((MemberBinding)((MethodCall)Assert.Single(finder.GetSucessors())).Callee).BoundMember.Name.Name);
   }
 
   [Fact]

@@ -52,7 +52,7 @@ public class ReaderTests {
   public void SerializableTypeAndItsNonSerializedField() {
     TypeNode order = Site.Method("SampleSite.Order", ".ctor").DeclaringType;
     Assert.True(Site.Project.IsSerializable(order));
-    Assert.False(Site.Project.IsSerializable(Site.Method("SampleSite.Resource", "Close").DeclaringType));
+    Assert.False(Site.Project.IsSerializable(Site.Method("SampleSite.Connection", "Close").DeclaringType));
     FieldList fields = Site.Project.GetNonserializableFields(order);
     Assert.Single(fields);
     Assert.Equal("SampleSite.Order.Cache", fields[0].FullName);

@@ -21,15 +21,11 @@ namespace SampleSite
     public object Cache;
   }
 
-  public class Resource
+  public class Connection
   {
     public bool IsOpen;
-    public void Close() { IsOpen = false; }
-  }
-
-  public class Connection : Resource
-  {
     public void Open() { IsOpen = true; }
+    public void Close() { IsOpen = false; }
 
     public static void Use(Connection connection)
     {

@@ -186,26 +186,22 @@ namespace Microsoft.Introspector {
         // expression throws here.
         Method m = ((MemberBinding)call.Callee).BoundMember as Method;
         if (m != null) {
-          // A match is on the exact type name or on any base class with that name. If the
-          // predecessor and successor types overlap, the predecessor branch wins because it is
-          // tested first.
-          if (m.DeclaringType.FullName == this._predecessorType || Project.TypeInherits(m.DeclaringType, this._predecessorType)) {
-            if (m.Name.ToString() == this._predecessorName) {
-              // Whichever of the two calls is seen first fixes PredecessorFoundFirst; later calls
-              // never change it. If neither is found the flag stays false, so callers should check
-              // the counts as well.
-              if (this.OrderedPredecessorSuccessors.Count == 0)
-                this.PredecessorFoundFirst = true;
-              this.OrderedPredecessorSuccessors.Add(call);
-              ++this.PredecessorCount;
-            }
-          } else if (m.DeclaringType.FullName == this._successorType || Project.TypeInherits(m.DeclaringType, this._successorType)) {
-            if (m.Name.ToString() == this._successorName) {
-              if (this.OrderedPredecessorSuccessors.Count == 0)
-                this.PredecessorFoundFirst = false;
-              this.OrderedPredecessorSuccessors.Add(call);
-              ++this.SuccessorCount;
-            }
+          // A match is on the exact type name or on any base class with that name, and on the
+          // method name. A call that is not the predecessor is still tested as the successor, so
+          // the two may be on the same type.
+          if ((m.DeclaringType.FullName == this._predecessorType || Project.TypeInherits(m.DeclaringType, this._predecessorType)) && m.Name.ToString() == this._predecessorName) {
+            // Whichever of the two calls is seen first fixes PredecessorFoundFirst; later calls
+            // never change it. If neither is found the flag stays false, so callers should check
+            // the counts as well.
+            if (this.OrderedPredecessorSuccessors.Count == 0)
+              this.PredecessorFoundFirst = true;
+            this.OrderedPredecessorSuccessors.Add(call);
+            ++this.PredecessorCount;
+          } else if ((m.DeclaringType.FullName == this._successorType || Project.TypeInherits(m.DeclaringType, this._successorType)) && m.Name.ToString() == this._successorName) {
+            if (this.OrderedPredecessorSuccessors.Count == 0)
+              this.PredecessorFoundFirst = false;
+            this.OrderedPredecessorSuccessors.Add(call);
+            ++this.SuccessorCount;
           }
         }
         // Continue into nested calls so calls used as arguments are counted too.
