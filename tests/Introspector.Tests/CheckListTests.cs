@@ -59,6 +59,9 @@ public class CheckListTests {
     Assert.Equal(Path.Combine(Site.Folder, "Default.aspx.cs"), v.Source);
     Assert.Equal(17, v.Line);
     Assert.Equal("String concatenation: consider a StringBuilder.", v.Comments);
+    List<Violation> notCalling = p.SearchMethodCallsWithComments("System.String.Concat(System.String,System.String)", CheckItem.CommentKey1, check, true);
+    Assert.DoesNotContain(notCalling, x => x.Member == v.Member);
+    Assert.Contains(notCalling, x => x.Member == "SampleSite.DefaultPage.Greeting(System.String)");
     check.Comments.Append("seen");
     check.Reset();
     Assert.Empty(check.Violations);
@@ -89,7 +92,7 @@ public class CheckListTests {
   }
 
   [Fact]
-  public void CheckListTakesOnlyDirectCheckItems() {
+  public void CheckListTakesOnlyCheckItems() {
     CheckList list = new CheckList(AssemblyNode.GetAssembly(Site.Assembly, null, true, false, true), new ArrayList(), "", null);
     CheckItem added = new DirectCheck();
     list.Add(added);
@@ -98,6 +101,7 @@ public class CheckListTests {
     list.Insert(0, inserted);
     Assert.Same(list, inserted.checkList);
     Assert.Equal(1, list.IndexOf(added));
-    Assert.Throws<ArgumentException>(() => list.Add(new DerivedCheck()));
+    list.Add(new DerivedCheck());
+    Assert.Throws<ArgumentException>(() => ((IList)list).Add("not a check"));
   }
 }

@@ -13,7 +13,7 @@ public class SlipTests {
   public void PagesThatCallOrDoNotCallAMethodSkipTypesWithoutBase() {
     Assert.Contains(Site.Project.MethodTraces.Values, t => t.Method.DeclaringType.BaseType == null);
     Assert.Equal(new String[] { "SampleSite.DefaultPage" }, Site.Project.FindPagesThatCallMethod("System.Web.HttpResponse.Write(System.String)"));
-    Assert.Contains("SampleSite.ReportsPage", Site.Project.FindPagesThatDoNotCallMethod("System.Web.HttpResponse.Write(System.String)"));
+    Assert.Equal(new String[] { "SampleSite.ReportsPage" }, Site.Project.FindPagesThatDoNotCallMethod("System.Web.HttpResponse.Write(System.String)"));
   }
 
   [Fact]
@@ -21,6 +21,7 @@ public class SlipTests {
     String file = Path.Combine(Site.TempFolder(), "site.config");
     File.WriteAllText(file, "<configuration><siteName>Sample</siteName></configuration>");
     Assert.Equal("Sample", Site.Project.GetXmlElementValue(file, "/configuration/siteName"));
+    Assert.Equal("", Site.Project.GetXmlElementValue(file, "/configuration/missing"));
   }
 
   [Fact]
@@ -43,14 +44,14 @@ public class SlipTests {
   }
 
   [Fact]
-  public void FilesAreTheSameByFileNameAndPagePathsUseThePlatformSeparator() {
+  public void FilesAreTheSameByFullPathAndPagePathsUseThePlatformSeparator() {
     String folder = Site.TempFolder();
     String[] files = new String[] { Path.Combine(folder, "ab.config"), Path.Combine(folder, "b.config"), Path.Combine(folder, "sub", "ab.config") };
     Directory.CreateDirectory(Path.Combine(folder, "sub"));
     foreach (String f in files)
       File.WriteAllText(f, "<configuration />");
-    Project p = Site.Load(new List<AnalysisErrorEventArgs>(), files);
-    Assert.Equal(new Object[] { files[0], files[1] }, p.ConfigFiles.ToArray());
+    Project p = Site.Load(new List<AnalysisErrorEventArgs>(), files[0], files[1], files[2], files[0]);
+    Assert.Equal(files, p.ConfigFiles.ToArray());
     Assert.Equal(Path.Combine(Directory.GetCurrentDirectory(), "Checklists"), new Project().CheckListDllPath);
     TypeNode reports = Site.Method("SampleSite.ReportsPage", "Digits").DeclaringType;
     Assert.Equal(Site.Folder + Path.DirectorySeparatorChar + "ReportsPage.aspx", Site.Project.GetPagePathFromTypeNode(reports));

@@ -446,8 +446,9 @@ namespace Microsoft.Introspector {
                   relatedNodes.AddRange(relatedNodeFinder.relatedNodes);
               }
               break;
+            case NodeType.LocalDeclaration:
             case NodeType.LocalDeclarationsStatement:
-              LocalDeclaration ld = ((LocalDeclarationsStatement)this._compareNode).Declarations[0];
+              LocalDeclaration ld = this._compareNode as LocalDeclaration ?? ((LocalDeclarationsStatement)this._compareNode).Declarations[0];
               // The null checks guard against a declaration list whose first entry is missing.
               if (ld != null && localDeclaration != null && localDeclaration.InitialValue is Local && ld.Name == ((Local)localDeclaration.InitialValue).Name) {
                 RelatedNode rn = new RelatedNode(this._compareNode, localDeclaration, localDeclarations, this._visitNode);
@@ -720,11 +721,11 @@ namespace Microsoft.Introspector {
       ComDlls = new System.Collections.ArrayList();
       ConfigFiles = new System.Collections.ArrayList();
       CheckLists = new System.Collections.ArrayList();
+      // The platform type table must be set up before any module is read.
+      SystemTypes.Initialize(true, true);
       // Check lists load only if the folder exists; Load tries again later when none were found.
       if (System.IO.Directory.Exists(CheckListDllPath))
         LoadCheckLists();
-      // The platform type table must be set up before any module is read.
-      SystemTypes.Initialize(true, true);
     }
 
     /// <summary>
@@ -973,12 +974,12 @@ namespace Microsoft.Introspector {
     }
 
     /// <summary>
-    /// Files count as duplicates when a known file has the same file name, so a file with the same
-    /// name in another folder is skipped.
+    /// Files count as duplicates when a known file has the same full path, so a file given twice is
+    /// read once.
     /// </summary>
     private Boolean ContainsProjectFile(ProjectFiles projectFiles, ProjectFile projectFile) {
       for (int i = 0; i < projectFiles.Count; i++) {
-        if (System.IO.Path.GetFileName(projectFiles[i].FilePath) == System.IO.Path.GetFileName(projectFile.FilePath))
+        if (System.IO.Path.GetFullPath(projectFiles[i].FilePath) == System.IO.Path.GetFullPath(projectFile.FilePath))
           return true;
       }
       return false;
@@ -995,7 +996,7 @@ namespace Microsoft.Introspector {
       ProjectFile projectFile = new ProjectFile(path);
       if (projectFile.Type == ProjectFile.FileType.Other)
         return;
-      // The duplicate check happens before Add, so the file limit counts only distinct file names.
+      // The duplicate check happens before Add, so the file limit counts only distinct files.
       if (ContainsProjectFile(projectFiles, projectFile))
         return;
       projectFiles.Add(projectFile);
@@ -1750,6 +1751,8 @@ namespace Microsoft.Introspector {
 
     public List<String> FindPagesThatDoNotCallMethod(String fullName) {
       List<String> pages = new List<String>();
+      // A page is listed once, when none of its methods calls the method.
+      List<String> callers = this.FindPagesThatCallMethod(fullName);
       Boolean found = false;
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         found = false;
@@ -1762,7 +1765,7 @@ namespace Microsoft.Introspector {
               break;
             }
           }
-          if (!found) {
+          if (!found && !callers.Contains(methodTrace.Method.DeclaringType.FullName) && !pages.Contains(methodTrace.Method.DeclaringType.FullName)) {
             pages.Add(methodTrace.Method.DeclaringType.FullName);
           }
         }
@@ -1834,8 +1837,8 @@ namespace Microsoft.Introspector {
           Expression te = ((MemberBinding)mc.Callee).TargetObject;
           if (Member.FullName.ToString() == fullName) {
             // In the "does not call" mode, matching calls add nothing but still count as found.
+            isFound = true;
             if (!returnMethodsThatDoNotCall) {
-              isFound = true;
               Violation v = new Violation();
               v.Module = methodTrace.Module.Name;
               v.Member = methodTrace.Method.FullName;
@@ -2397,7 +2400,7 @@ namespace Microsoft.Introspector {
     public String GetXmlElementValue(String file, String element) {
       if (null != file) {
         System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(file, element);
-        return httpRuntime.InnerText;
+        return httpRuntime != null ? httpRuntime.InnerText : "";
       } else
         return "";
     }

@@ -255,27 +255,26 @@ namespace Microsoft.Introspector.PAGChecks
 
     protected override void OnInsert(int index, Object value)
     {
-      // Only direct subclasses of CheckItem are accepted; CheckItem itself or a deeper subclass
-      // throws.
-      if (value.GetType().BaseType != typeof(CheckItem))
+      // Any CheckItem is accepted, directly derived or through middle classes.
+      if (!(value is CheckItem))
         throw new ArgumentException("value must be of type CheckItem.", "value");
     }
 
     protected override void OnRemove(int index, Object value)
     {
-      if (value.GetType().BaseType != typeof(CheckItem))
+      if (!(value is CheckItem))
         throw new ArgumentException("value must be of type CheckItem.", "value");
     }
 
     protected override void OnSet(int index, Object oldValue, Object newValue)
     {
-      if (newValue.GetType().BaseType != typeof(CheckItem))
+      if (!(newValue is CheckItem))
         throw new ArgumentException("newValue must be of type CheckItem.", "newValue");
     }
 
     protected override void OnValidate(Object value)
     {
-      if (value.GetType().BaseType != typeof(CheckItem))
+      if (!(value is CheckItem))
         throw new ArgumentException("value must be of type CheckItem.");
     }
 
