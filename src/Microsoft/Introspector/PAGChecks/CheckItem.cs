@@ -85,19 +85,19 @@ namespace Microsoft.Introspector.PAGChecks
 
     private void LoadResources(string name)
     {
-      Guideline guidelinex = GuidelineReader.GetGuideline(name,Assembly);
-      Title = guidelinex.Title;
-      Description = guidelinex.Description;
-      Severity = ConvertStringToSeverity(guidelinex.Severity);
-      Category = guidelinex.Category;
-      Guideline = guidelinex.Content;
-      ReviewerComments = guidelinex.ReviewerComments;
-      ViolationComments = guidelinex.ViolationComments;
+      Guideline guideline = GuidelineReader.GetGuideline(name,Assembly);
+      Title = guideline.Title;
+      Description = guideline.Description;
+      Severity = ConvertStringToSeverity(guideline.Severity);
+      Category = guideline.Category;
+      Guideline = guideline.Content;
+      ReviewerComments = guideline.ReviewerComments;
+      ViolationComments = guideline.ViolationComments;
       StringBuilder tempRef = new StringBuilder();
-      foreach (string reference in guidelinex.References)
+      foreach (string reference in guideline.References)
         tempRef.Append(reference);
       References = tempRef.ToString();
-      EscapeFormatting = guidelinex.EscapeFormatting;
+      EscapeFormatting = guideline.EscapeFormatting;
     }
     public void FormatReviewerComments(string key, object FormatValue)
     {
@@ -151,7 +151,7 @@ namespace Microsoft.Introspector.PAGChecks
     /// <returns></returns>
     public string GetViolationComments(string key)
     {
-      return (string) ViolationComments[key];
+      return ViolationComments[key];
     }
 
     public void Reset()
@@ -164,14 +164,12 @@ namespace Microsoft.Introspector.PAGChecks
 
     public string GetFormattedViolationComments(string key, object FormatValue)
     {
-      string tempViolationComment = (string)ViolationComments[key];
-      return string.Format(tempViolationComment, FormatValue);
+      return string.Format(ViolationComments[key], FormatValue);
     }
 
     public string GetFormattedViolationComments(string key, object[] FormatValues)
     {
-      string tempViolationComment =(string) ViolationComments[key];
-      return string.Format(tempViolationComment, FormatValues);
+      return string.Format(ViolationComments[key], FormatValues);
     }
 
     #endregion
