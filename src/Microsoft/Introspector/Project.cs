@@ -302,7 +302,7 @@ namespace Microsoft.Introspector {
       /// are member bindings that print the same. Locals are compared by name only, so two distinct
       /// locals with one name count as the same.
       /// </summary>
-      private Boolean recursivRelatedNodes(RelatedNode node1, RelatedNode node2) {
+      private Boolean RelatedNodesNameSameItem(RelatedNode node1, RelatedNode node2) {
         if (node1 == null || node2 == null)
           return false;
         // Local, LocalDeclaration and LocalDeclarationsStatement are all turned into a Local
@@ -370,7 +370,7 @@ namespace Microsoft.Introspector {
                 relatedNodes.Add(rn);
                 // Stop when the new target names the same item as the parent related node, since
                 // following it again would only repeat the search.
-                if (recursivRelatedNodes(this._parentRelatedNode, rn))
+                if (RelatedNodesNameSameItem(this._parentRelatedNode, rn))
                   break;
                 // Search the same visit node again starting from the new target, with this finder
                 // as the outer link so the already-found check above can see what has been found.
@@ -383,7 +383,7 @@ namespace Microsoft.Introspector {
               if (assignment.Source is Local && ((Local)assignment.Source).Name == ((LocalDeclarationsStatement)this._compareNode).Declarations[0].Name) {
                 RelatedNode rn = new RelatedNode(this._compareNode, assignment.Target, assignment, this._visitNode);
                 relatedNodes.Add(rn);
-                if (recursivRelatedNodes(this._parentRelatedNode, rn))
+                if (RelatedNodesNameSameItem(this._parentRelatedNode, rn))
                   break;
                 var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, assignment.Target, this._visitNode, this);
                 if (relatedNodeFinder.relatedNodes.Count > 0)
@@ -394,7 +394,7 @@ namespace Microsoft.Introspector {
               if (assignment.Source is Local && ((Local)assignment.Source).Name == ((LocalDeclaration)this._compareNode).Name) {
                 RelatedNode rn = new RelatedNode(this._compareNode, assignment.Target, assignment, this._visitNode);
                 relatedNodes.Add(rn);
-                if (recursivRelatedNodes(this._parentRelatedNode, rn))
+                if (RelatedNodesNameSameItem(this._parentRelatedNode, rn))
                   break;
                 var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, assignment.Target, this._visitNode, this);
                 if (relatedNodeFinder.relatedNodes.Count > 0)
@@ -406,7 +406,7 @@ namespace Microsoft.Introspector {
                 RelatedNode rn = new RelatedNode(this._compareNode, assignment.Target, assignment, this._visitNode);
                 relatedNodes.Add(rn);
                 // Same rule as the local cases, written as a guard instead of an early break.
-                if (!recursivRelatedNodes(this._parentRelatedNode, rn)) {
+                if (!RelatedNodesNameSameItem(this._parentRelatedNode, rn)) {
                   var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, assignment.Target, this._visitNode, this);
                   if (relatedNodeFinder.relatedNodes.Count > 0)
                     relatedNodes.AddRange(relatedNodeFinder.relatedNodes);
@@ -439,7 +439,7 @@ namespace Microsoft.Introspector {
               if (localDeclaration.InitialValue is Local && l.Name == ((Local)localDeclaration.InitialValue).Name) {
                 RelatedNode rn = new RelatedNode(this._compareNode, localDeclaration, localDeclarations, this._visitNode);
                 relatedNodes.Add(rn);
-                if (recursivRelatedNodes(this._parentRelatedNode, rn))
+                if (RelatedNodesNameSameItem(this._parentRelatedNode, rn))
                   break;
                 var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, localDeclaration, this._visitNode, this);
                 if (relatedNodeFinder.relatedNodes.Count > 0)
@@ -453,7 +453,7 @@ namespace Microsoft.Introspector {
               if (ld != null && localDeclaration != null && localDeclaration.InitialValue is Local && ld.Name == ((Local)localDeclaration.InitialValue).Name) {
                 RelatedNode rn = new RelatedNode(this._compareNode, localDeclaration, localDeclarations, this._visitNode);
                 relatedNodes.Add(rn);
-                if (recursivRelatedNodes(this._parentRelatedNode, rn))
+                if (RelatedNodesNameSameItem(this._parentRelatedNode, rn))
                   break;
                 var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, localDeclaration, this._visitNode, this);
                 if (relatedNodeFinder.relatedNodes.Count > 0)
@@ -466,7 +466,7 @@ namespace Microsoft.Introspector {
               if (localDeclaration != null && localDeclaration.InitialValue is MemberBinding && GetMemberBindingHash((MemberBinding)localDeclaration.InitialValue) == GetMemberBindingHash((MemberBinding)this._compareNode)) {
                 RelatedNode rn = new RelatedNode(this._compareNode, localDeclaration, localDeclarations, this._visitNode);
                 relatedNodes.Add(rn);
-                if (!recursivRelatedNodes(this._parentRelatedNode, rn)) {
+                if (!RelatedNodesNameSameItem(this._parentRelatedNode, rn)) {
                   var relatedNodeFinder = new RelatedNodeFinder(this._parentRelatedNode, localDeclaration, this._visitNode, this);
                   if (relatedNodeFinder.relatedNodes.Count > 0)
                     relatedNodes.AddRange(relatedNodeFinder.relatedNodes);
@@ -2101,17 +2101,17 @@ namespace Microsoft.Introspector {
 
     public FieldList GetNonserializableFields(TypeNode serializableType) {
 
-      FieldList flMembersToSerialize = new FieldList();
+      FieldList flNonserializedFields = new FieldList();
 
       foreach (Member m in serializableType.Members) {
         if (m != null && m.NodeType.ToString() == "Field") {
           Field f = (Field)m;
           if ((f.Flags & FieldFlags.NotSerialized) == FieldFlags.NotSerialized)
-            flMembersToSerialize.Add(f);
+            flNonserializedFields.Add(f);
         }
 
       }
-      return flMembersToSerialize;
+      return flNonserializedFields;
     }
 
     public Boolean IsSerializable(TypeNode t) {
@@ -2128,13 +2128,13 @@ namespace Microsoft.Introspector {
 
     public MemberList GetISerializableMembers(Module module) {
 
-      MemberList mlDisposables = new MemberList();
+      MemberList mlSerializables = new MemberList();
 
       foreach (TypeNode t in module.Types) {
         if (t.Interfaces != null) {
           foreach (Interface i in t.Interfaces) {
             if (i.FullName == "System.Runtime.Serialization.ISerializable") {
-              mlDisposables.Add(t);
+              mlSerializables.Add(t);
               break;
             }
           }
@@ -2144,7 +2144,7 @@ namespace Microsoft.Introspector {
             if ((child != null) && (child.GetType() == typeof(Class))) {
               foreach (Interface i in ((TypeNode)child).Interfaces) {
                 if (i.FullName == "System.Runtime.Serialization.ISerializable") {
-                  mlDisposables.Add(child);
+                  mlSerializables.Add(child);
                   break;
                 }
               }
@@ -2153,7 +2153,7 @@ namespace Microsoft.Introspector {
         }
       }
 
-      return mlDisposables;
+      return mlSerializables;
     }
 
     public MethodList WhereIsMemberUsed(MethodList methods, Member m) {
@@ -2388,8 +2388,8 @@ namespace Microsoft.Introspector {
 
     public Boolean DoesXmlElementExists(String file, String element) {
       if (null != file) {
-        System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(file, element);
-        if (httpRuntime != null)
+        System.Xml.XmlElement xmlElement = this.GetElementFromConfigFile(file, element);
+        if (xmlElement != null)
           return true;
         else
           return false;
@@ -2399,16 +2399,16 @@ namespace Microsoft.Introspector {
 
     public String GetXmlElementValue(String file, String element) {
       if (null != file) {
-        System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(file, element);
-        return httpRuntime != null ? httpRuntime.InnerText : "";
+        System.Xml.XmlElement xmlElement = this.GetElementFromConfigFile(file, element);
+        return xmlElement != null ? xmlElement.InnerText : "";
       } else
         return "";
     }
 
     public String GetXmlAttributeValue(String file, String element, String attribute) {
       if (null != file) {
-        System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(file, element);
-        System.Xml.XmlAttribute att = this.GetAttributeFromNode(httpRuntime, attribute);
+        System.Xml.XmlElement xmlElement = this.GetElementFromConfigFile(file, element);
+        System.Xml.XmlAttribute att = this.GetAttributeFromNode(xmlElement, attribute);
         if (att != null) return att.Value.ToString();
       }
       return "";
