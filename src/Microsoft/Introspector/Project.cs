@@ -1278,7 +1278,7 @@ namespace Microsoft.Introspector {
         if (c != null && null != c.BaseClass && c.BaseClass.FullName == "Microsoft.Introspector.PAGChecks.CheckItem") {
           // Each check item is created by type name from the assembly file, then unwrapped into
           // this domain.
-          System.Runtime.Remoting.ObjectHandle oh = System.Activator.CreateInstanceFrom(AssNode.Location.ToString(), c.FullName.ToString());
+          System.Runtime.Remoting.ObjectHandle oh = System.Activator.CreateInstanceFrom(AssNode.Location, c.FullName);
           PAGChecks.CheckItem ChItem = (PAGChecks.CheckItem)oh.Unwrap();
           arl.Add(ChItem);
         }
@@ -1313,7 +1313,7 @@ namespace Microsoft.Introspector {
               else if (!c.IsAbstract && null != c.BaseClass.BaseClass && c.BaseClass.BaseClass.FullName == "Microsoft.Introspector.PAGChecks.CheckItem")
                 correctType = true;
               if (correctType) {
-                System.Runtime.Remoting.ObjectHandle oh = System.Activator.CreateInstanceFrom(AssNode.Location.ToString(), c.FullName.ToString());
+                System.Runtime.Remoting.ObjectHandle oh = System.Activator.CreateInstanceFrom(AssNode.Location, c.FullName);
                 PAGChecks.CheckItem ChItem = (PAGChecks.CheckItem)oh.Unwrap();
                 ChItem.checkList = chl;
                 arl.Add(ChItem);
@@ -1402,14 +1402,14 @@ namespace Microsoft.Introspector {
 
     public static Boolean AttributeExists(Method method, String attributeType) {
       for (int i = 0; i <= method.Attributes.Count - 1; i++)
-        if (method.Attributes[i].Type.FullName.ToString() == attributeType)
+        if (method.Attributes[i].Type.FullName == attributeType)
           return true;
       return false;
     }
 
     public static String GetAttributeNamedArgumentValue(Method method, String attributeType, String namedArgument) {
       for (int i = 0; i <= method.Attributes.Count - 1; i++)
-        if (method.Attributes[i].Type.FullName.ToString() == attributeType) {
+        if (method.Attributes[i].Type.FullName == attributeType) {
           foreach (Expression ex in method.Attributes[i].Expressions) {
             if (ex is NamedArgument) {
               NamedArgument na = (NamedArgument)ex;
@@ -1678,9 +1678,8 @@ namespace Microsoft.Introspector {
         foreach (TypeNode t in module.Types) {
           foreach (Member member in t.Members) {
             if (member != null && member.IsStatic) {
-              // Node types are compared by their names, so only static fields and properties
-              // count, not methods or events.
-              if (member.NodeType.ToString() == "Field" || member.NodeType.ToString() == "Property")
+              // Only static fields and properties count, not methods or events.
+              if (member.NodeType == NodeType.Field || member.NodeType == NodeType.Property)
                 count++;
             }
           }
@@ -1733,13 +1732,12 @@ namespace Microsoft.Introspector {
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         foreach (MethodCall mc in methodTrace.MethodCalls) {
           Member Member = ((MemberBinding)mc.Callee).BoundMember;
-          Expression te = ((MemberBinding)mc.Callee).TargetObject;
-          if (Member.FullName.ToString() == fullName) {
+          if (Member.FullName == fullName) {
             sb.Append("Module: " + methodTrace.Module.Name + ".dll\n");
             sb.Append("Method: " + methodTrace.Method.FullName + "\n");
             sb.Append("MethodCall: " + PrintNode(mc) + "\n");
             if (mc.SourceContext.Document != null) {
-              sb.Append("Source: " + mc.SourceContext.Document.Name.ToString() + "\n");
+              sb.Append("Source: " + mc.SourceContext.Document.Name + "\n");
               sb.Append("Line: " + mc.SourceContext.EndLine + "\n");
             }
             sb.Append("--------------------------------------------------\n");
@@ -1759,8 +1757,7 @@ namespace Microsoft.Introspector {
         if ((methodTrace.Method.DeclaringType.BaseType != null) && methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
           foreach (MethodCall mc in methodTrace.MethodCalls) {
             Member Member = ((MemberBinding)mc.Callee).BoundMember;
-            Node te = ((MemberBinding)mc.Callee).TargetObject;
-            if (Member.FullName.ToString() == fullName) {
+            if (Member.FullName == fullName) {
               found = true;
               break;
             }
@@ -1782,7 +1779,7 @@ namespace Microsoft.Introspector {
             foreach (MemberBinding mb in methodTrace.PropertyCalls) {
               // PropertyCalls only holds bindings to properties, so this cast holds.
               Property p = (Property)mb.BoundMember;
-              if (p.FullName.ToString() == fullName)
+              if (p.FullName == fullName)
                 pages.Add(methodTrace.Method.DeclaringType.FullName);
             }
           }
@@ -1800,7 +1797,7 @@ namespace Microsoft.Introspector {
           if (methodTrace.Method.Name.ToString() == "Page_Load") {
             foreach (MemberBinding mb in methodTrace.PropertyCalls) {
               Property p = (Property)mb.BoundMember;
-              if (p.FullName.ToString() == fullName) {
+              if (p.FullName == fullName) {
                 found = true;
                 break;
               }
@@ -1819,8 +1816,7 @@ namespace Microsoft.Introspector {
         if ((methodTrace.Method.DeclaringType.BaseType != null) && methodTrace.Method.DeclaringType.BaseType.FullName == "System.Web.UI.Page") {
           foreach (MethodCall mc in methodTrace.MethodCalls) {
             Member Member = ((MemberBinding)mc.Callee).BoundMember;
-            Expression te = ((MemberBinding)mc.Callee).TargetObject;
-            if (Member.FullName.ToString() == fullName)
+            if (Member.FullName == fullName)
               pages.Add(methodTrace.Method.DeclaringType.FullName);
           }
         }
@@ -1834,8 +1830,7 @@ namespace Microsoft.Introspector {
         Boolean isFound = false;
         foreach (MethodCall mc in methodTrace.MethodCalls) {
           Member Member = ((MemberBinding)mc.Callee).BoundMember;
-          Expression te = ((MemberBinding)mc.Callee).TargetObject;
-          if (Member.FullName.ToString() == fullName) {
+          if (Member.FullName == fullName) {
             // In the "does not call" mode, matching calls add nothing but still count as found.
             isFound = true;
             if (!returnMethodsThatDoNotCall) {
@@ -1845,7 +1840,7 @@ namespace Microsoft.Introspector {
               v.Type = Member.FullName;
               v.Statement = PrintNode(mc);
               if (mc.SourceContext.Document != null) {
-                v.Source = mc.SourceContext.Document.Name.ToString();
+                v.Source = mc.SourceContext.Document.Name;
                 v.Line = mc.SourceContext.EndLine;
               }
               v.Comments = checkItem.GetViolationComments(key);
@@ -1885,12 +1880,12 @@ namespace Microsoft.Introspector {
       System.Text.StringBuilder sb = new System.Text.StringBuilder();
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         foreach (ObjectInstance oi in methodTrace.ObjectInstances) {
-          if (oi.Type.FullName.ToString() == fullName) {
+          if (oi.Type.FullName == fullName) {
             sb.Append("Module: " + methodTrace.Module.Name + "\n");
             sb.Append("Method: " + methodTrace.Method.FullName + "\n");
-            sb.Append("Object Type: " + oi.Type.FullName.ToString() + "\n");
+            sb.Append("Object Type: " + oi.Type.FullName + "\n");
             if (oi.InitialStatement.SourceContext.Document != null) {
-              sb.Append("Source: " + oi.InitialStatement.SourceContext.Document.Name.ToString() + "\n");
+              sb.Append("Source: " + oi.InitialStatement.SourceContext.Document.Name + "\n");
               sb.Append("Line: " + oi.InitialStatement.SourceContext.EndLine + "\n");
             }
             sb.Append("--------------------------------------------------\n");
@@ -1911,13 +1906,13 @@ namespace Microsoft.Introspector {
       List<Violation> lvLocations = new List<Violation>();
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         foreach (ObjectInstance oi in methodTrace.ObjectInstances) {
-          if (oi.Type.FullName.ToString() == fullName) {
+          if (oi.Type.FullName == fullName) {
             Violation v = new Violation();
             v.Module = methodTrace.Module.Name;
             v.Member = methodTrace.Method.FullName;
-            v.Type = oi.Type.FullName.ToString();
+            v.Type = oi.Type.FullName;
             if (oi.InitialStatement.SourceContext.Document != null) {
-              v.Source = oi.InitialStatement.SourceContext.Document.Name.ToString();
+              v.Source = oi.InitialStatement.SourceContext.Document.Name;
               v.Line = oi.InitialStatement.SourceContext.EndLine;
             }
             v.Comments = checkItem.GetViolationComments(key);
@@ -1939,7 +1934,7 @@ namespace Microsoft.Introspector {
       Int32 targetObjects = 0;
       foreach (MethodTrace methodTrace in this.MethodTraces.Values) {
         foreach (ObjectInstance oi in methodTrace.ObjectInstances) {
-          if (oi.Type.FullName.ToString() == fullName)
+          if (oi.Type.FullName == fullName)
             targetObjects++;
         }
       }
@@ -2005,7 +2000,7 @@ namespace Microsoft.Introspector {
 
     public String GetSourceDocument(Node node) {
       if (node.SourceContext.Document != null)
-        return node.SourceContext.Document.Name.ToString();
+        return node.SourceContext.Document.Name;
       return "";
     }
 
@@ -2022,7 +2017,7 @@ namespace Microsoft.Introspector {
     }
     public String GetSourceDocument(Instruction i) {
       if (i.SourceContext.Document != null)
-        return i.SourceContext.Document.Name.ToString();
+        return i.SourceContext.Document.Name;
       return "";
     }
 
@@ -2104,7 +2099,7 @@ namespace Microsoft.Introspector {
       FieldList flNonserializedFields = new FieldList();
 
       foreach (Member m in serializableType.Members) {
-        if (m != null && m.NodeType.ToString() == "Field") {
+        if (m != null && m.NodeType == NodeType.Field) {
           Field f = (Field)m;
           if ((f.Flags & FieldFlags.NotSerialized) == FieldFlags.NotSerialized)
             flNonserializedFields.Add(f);
@@ -2227,7 +2222,7 @@ namespace Microsoft.Introspector {
     }
 
     public String GetComDllFromWrapper(TypeNode t) {
-      String comDll = t.DeclaringModule.Location.ToString();
+      String comDll = t.DeclaringModule.Location;
       // The part after the last "INTEROP." is taken as the file name of the COM library, for
       // example "/bin/Interop.Foo.dll" gives "Foo.dll". If the marker is missing, IndexOf
       // gives -1 and the start becomes 7.
@@ -2380,7 +2375,7 @@ namespace Microsoft.Introspector {
       if (null != fileToSearch) {
         System.Xml.XmlElement httpRuntime = this.GetElementFromConfigFile(fileToSearch, "/configuration/system.web/httpRuntime");
         System.Xml.XmlAttribute att = this.GetAttributeFromNode(httpRuntime, "executionTimeout");
-        if (att != null) return att.Value.ToString();
+        if (att != null) return att.Value;
       }
       // The default when the file or attribute is missing.
       return "110";  // IIS Timeout
@@ -2409,7 +2404,7 @@ namespace Microsoft.Introspector {
       if (null != file) {
         System.Xml.XmlElement xmlElement = this.GetElementFromConfigFile(file, element);
         System.Xml.XmlAttribute att = this.GetAttributeFromNode(xmlElement, attribute);
-        if (att != null) return att.Value.ToString();
+        if (att != null) return att.Value;
       }
       return "";
     }
