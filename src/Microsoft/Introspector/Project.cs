@@ -485,33 +485,33 @@ namespace Microsoft.Introspector {
         // Returns are not followed further, so there is no recursion and no duplicate check here.
         switch (this._compareNode.NodeType) {
           case NodeType.LocalDeclaration:
-            var ld = CoerceNodeToLocal(this._compareNode);
-            var ld2 = Return.Expression as Local;
-            // ld comes from CoerceNodeToLocal and for these node types is never null.
-            if (ld2 != null && ld2.Name == ld.Name) {
+            var trackedLocal = CoerceNodeToLocal(this._compareNode);
+            var returnedLocal = Return.Expression as Local;
+            // trackedLocal comes from CoerceNodeToLocal and for these node types is never null.
+            if (returnedLocal != null && returnedLocal.Name == trackedLocal.Name) {
               RelatedNode rn = new RelatedNode(this._compareNode, Return, Return, this._visitNode);
               relatedNodes.Add(rn);
             }
             break;
           case NodeType.LocalDeclarationsStatement:
-            ld = CoerceNodeToLocal(this._compareNode);
-            ld2 = Return.Expression as Local;
-            if (ld2 != null && ld2.Name == ld.Name) {
+            trackedLocal = CoerceNodeToLocal(this._compareNode);
+            returnedLocal = Return.Expression as Local;
+            if (returnedLocal != null && returnedLocal.Name == trackedLocal.Name) {
               RelatedNode rn = new RelatedNode(this._compareNode, Return, Return, this._visitNode);
               relatedNodes.Add(rn);
             }
             break;
           case NodeType.Local:
-            ld2 = Return.Expression as Local;
+            returnedLocal = Return.Expression as Local;
             // For a bare Local the match is by reference, not by name as in the other cases.
-            if (ld2 != null && ld2 == this._compareNode) {
+            if (returnedLocal != null && returnedLocal == this._compareNode) {
               RelatedNode rn = new RelatedNode(this._compareNode, Return, Return, this._visitNode);
               relatedNodes.Add(rn);
             }
             break;
           case NodeType.MemberBinding:
-            var r1 = Return.Expression as MemberBinding;
-            if (r1 != null && GetMemberBindingHash(r1) == GetMemberBindingHash((MemberBinding)this._compareNode)) {
+            var returnedBinding = Return.Expression as MemberBinding;
+            if (returnedBinding != null && GetMemberBindingHash(returnedBinding) == GetMemberBindingHash((MemberBinding)this._compareNode)) {
               RelatedNode rn = new RelatedNode(this._compareNode, Return, Return, this._visitNode);
               relatedNodes.Add(rn);
             }
